@@ -20,7 +20,9 @@ namespace ComJalvolin
 {
     internal sealed class Launcher : Form
     {
-        const string MANIFEST = "https://com-jalvolin.example/update/version.json";
+        // The setting COM_JALVOLIN_MANIFEST, when set, replaces the address, so a run can be
+        // pointed at another update server.
+        static readonly string MANIFEST = Environment.GetEnvironmentVariable("COM_JALVOLIN_MANIFEST") ?? "https://com-jalvolin.example/update/version.json";
         const string APP_EXE = "COM-JALVOLIN User.exe";
         const string APP_DIR = "App";
         const string UNINSTALL_KEY = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\COM-JALVOLIN";
@@ -539,7 +541,7 @@ namespace ComJalvolin
         {
             // The ticks query string and the no-cache policy make each check reach the server
             // rather than a cache.
-            HttpWebRequest req = (HttpWebRequest)WebRequest.Create("https://com-jalvolin.example/update/version.json?t=" + DateTime.UtcNow.Ticks);
+            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(MANIFEST + "?t=" + DateTime.UtcNow.Ticks);
             req.Timeout = 12000;
             req.UserAgent = "COM-JALVOLIN-Launcher/1.0";
             req.Accept = "application/json,*/*";
