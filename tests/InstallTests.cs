@@ -124,7 +124,7 @@ namespace ComJalvolin.Tests
                 box.Serve("1.0.0", box.Release("1.0.0"));
                 Process launcher = box.Start("/pace:60000");
 
-                Xdotool("search --sync --name ^COM-JALVOLIN$ windowfocus --sync key Escape");
+                Xdotool("search --sync --onlyvisible --name ^COM-JALVOLIN$ windowfocus --sync key Escape");
 
                 Assert.True(launcher.WaitForExit(5000), "the window did not close after Escape");
                 Assert.False(Directory.Exists(box.AppDir));
