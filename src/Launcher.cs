@@ -40,6 +40,7 @@ namespace ComJalvolin
         readonly bool _selftest;
         readonly bool _uninstall;
         volatile bool _uninstalling;
+        volatile bool _swapping;
         readonly int _pace;
         readonly string _log;
         readonly StringBuilder _logBuf = new StringBuilder();
@@ -344,8 +345,8 @@ namespace ComJalvolin
         }
 
         /// <summary>
-        /// First press sets the abort flag and closes after 700 ms so workers can notice it; a
-        /// second press closes at once.
+        /// First press sets the abort flag and closes after 700 ms so workers can notice it, or
+        /// later once a swap of the app folder has ended; a second press closes at once.
         /// </summary>
         void OnCancelClicked()
         {
@@ -356,7 +357,7 @@ namespace ComJalvolin
                 Ui(() => _cancel.Text = "ปิด");
                 System.Windows.Forms.Timer t = new System.Windows.Forms.Timer();
                 t.Interval = 700;
-                t.Tick += (a, b) => { t.Stop(); Close(); };
+                t.Tick += (a, b) => { if (_swapping) return; t.Stop(); Close(); };
                 t.Start();
             }
             else
@@ -447,6 +448,7 @@ namespace ComJalvolin
                             }
                             catch (Exception e)
                             {
+                                _swapping = false;
                                 Log("patch FAILED: " + e.Message + " -> ถอยไปโหลดเต็ม");
                                 Say("อัปเดตแบบเร็วไม่สำเร็จ กำลังโหลดตัวเต็ม…", "");
                                 // A failed patch can leave App.new or App.old behind; they are
@@ -474,7 +476,7 @@ namespace ComJalvolin
                     }
                     Prog(0.97);
                 }
-                else if (!_abort)
+                else if (!_abort && mf != null)
                 {
                     Prog(0.90);
                     Say("เป็นเวอร์ชันล่าสุดแล้ว", "v" + (localVer == "0.0.0" ? (mf != null ? mf.version : "?") : localVer));
@@ -506,6 +508,7 @@ namespace ComJalvolin
             }
             catch (Exception e)
             {
+                _swapping = false;
                 Log("FATAL " + e);
                 Say("เกิดข้อผิดพลาด", e.Message);
                 Ui(() => { _cancel.Text = "ปิด"; _cancel.Accent = false; _cancel.Invalidate(); });
@@ -813,14 +816,18 @@ namespace ComJalvolin
                 throw new Exception("patch: ไม่พบ " + APP_EXE + " หลังแพตช์");
             }
             // Swap order: App to App.old, then App.new to App. If the first move fails, App is
-            // deleted so the second move has a free name.
+            // copied to App.old and deleted so the second move has a free name; a delete stopped
+            // by a file in use is undone from that copy. A pending cancel waits for the swap.
+            _swapping = true;
             if (Directory.Exists(_appDir))
             {
                 try { Directory.Move(_appDir, oldDir); }
                 catch (Exception e)
                 {
                     Log("move App->App.old: " + e.Message);
-                    DeleteDir(_appDir);
+                    CopyDir(_appDir, oldDir);
+                    try { DeleteDir(_appDir); }
+                    catch { RestoreMissing(oldDir, _appDir); throw; }
                 }
             }
             try { Directory.Move(newDir, _appDir); }
@@ -835,6 +842,7 @@ namespace ComJalvolin
                 }
                 throw;
             }
+            _swapping = false;
             try
             {
                 // version.txt is written only after the swap; if this write fails the next run
@@ -894,6 +902,21 @@ namespace ComJalvolin
             }
         }
 
+        /// <summary>
+        /// Puts back from the copy each file that a failed delete removed; the files still in dir
+        /// are the ones in use and stay as they are.
+        /// </summary>
+        static void RestoreMissing(string copy, string dir)
+        {
+            foreach (string f in Directory.GetFiles(copy, "*", SearchOption.AllDirectories))
+            {
+                string t = dir + f.Substring(copy.Length);
+                if (File.Exists(t)) continue;
+                Directory.CreateDirectory(Path.GetDirectoryName(t));
+                File.Copy(f, t);
+            }
+        }
+
         void CleanupWork()
         {
             foreach (string d in new[] { Path.Combine(_root, "App.new"), Path.Combine(_root, "App.old") })
@@ -933,13 +956,19 @@ namespace ComJalvolin
             {
                 throw new Exception("ไม่พบ " + APP_EXE + " ในแพ็กเกจ");
             }
+            // A pending cancel waits for the swap, so App is not left missing.
+            _swapping = true;
             if (Directory.Exists(_appDir))
             {
                 try { Directory.Move(_appDir, old); }
                 catch (Exception e)
                 {
                     Log("move App->App.old fail: " + e.Message + " (ลองลบทีละไฟล์)");
-                    DeleteDir(_appDir);
+                    // A file in use can stop the delete part way, so App is copied to App.old
+                    // first; the copy undoes such a delete and serves the rollback below.
+                    CopyDir(_appDir, old);
+                    try { DeleteDir(_appDir); }
+                    catch { RestoreMissing(old, _appDir); throw; }
                 }
             }
             try { Directory.Move(srcRoot, _appDir); }
@@ -952,6 +981,7 @@ namespace ComJalvolin
                 }
                 throw;
             }
+            _swapping = false;
             // When the inner folder was moved, the now-empty stage is left over and removed here.
             if (srcRoot != stage && Directory.Exists(stage))
             {

@@ -178,6 +178,7 @@ namespace ComJalvolin
                     }
                 }
                 g.Clip = old;
+                old.Dispose();
             }
         }
 
