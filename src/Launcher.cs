@@ -642,10 +642,10 @@ namespace ComJalvolin
         static int SafeInt(string s)
         {
             int n;
-            return int.TryParse(new string(TrimDigits(s)), NumberStyles.Integer, CultureInfo.InvariantCulture, out n) ? n : 0;
+            return int.TryParse(new string(DigitsOnly(s)), NumberStyles.Integer, CultureInfo.InvariantCulture, out n) ? n : 0;
         }
 
-        static char[] TrimDigits(string s)
+        static char[] DigitsOnly(string s)
         {
             List<char> l = new List<char>();
             foreach (char c in s)
