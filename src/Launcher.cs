@@ -214,8 +214,8 @@ namespace ComJalvolin
                 glow.AddEllipse(-160, -230, 620, 420);
                 using (var pg = new PathGradientBrush(glow))
                 {
-                    pg.CenterColor = Color.FromArgb(46, 149, 44, 255);
-                    pg.SurroundColors = new[] { Color.FromArgb(0, 10, 9, 22) };
+                    pg.CenterColor = Color.FromArgb(46, Theme.Purple);
+                    pg.SurroundColors = new[] { Color.FromArgb(0, Theme.Bg) };
                     g.FillPath(pg, glow);
                 }
             }
@@ -224,8 +224,8 @@ namespace ComJalvolin
                 glow2.AddEllipse(300, -200, 520, 360);
                 using (var pg = new PathGradientBrush(glow2))
                 {
-                    pg.CenterColor = Color.FromArgb(34, 255, 51, 78);
-                    pg.SurroundColors = new[] { Color.FromArgb(0, 10, 9, 22) };
+                    pg.CenterColor = Color.FromArgb(34, Theme.Red);
+                    pg.SurroundColors = new[] { Color.FromArgb(0, Theme.Bg) };
                     g.FillPath(pg, glow2);
                 }
             }
@@ -258,20 +258,20 @@ namespace ComJalvolin
                 g.DrawString("torsadex · เข้าเล่นเครื่องเช่า", sub, ssub, new PointF(108f, 92f));
             }
             using (var lb = new LinearGradientBrush(new Rectangle(40, 150, 540, 1),
-                Color.FromArgb(0, 149, 44, 255),
-                Color.FromArgb(0, 255, 51, 78), 0f))
+                Color.FromArgb(0, Theme.Purple),
+                Color.FromArgb(0, Theme.Red), 0f))
             {
                 ColorBlend cb = new ColorBlend(3);
                 cb.Colors = new[] {
-                    Color.FromArgb(0, 149, 44, 255),
-                    Color.FromArgb(150, 149, 44, 255),
-                    Color.FromArgb(0, 255, 51, 78) };
+                    Color.FromArgb(0, Theme.Purple),
+                    Color.FromArgb(150, Theme.Purple),
+                    Color.FromArgb(0, Theme.Red) };
                 cb.Positions = new[] { 0f, 0.5f, 1f };
                 lb.InterpolationColors = cb;
                 g.FillRectangle(lb, new Rectangle(40, 150, 540, 1));
             }
             using (var bp = Theme.RoundRect(new RectangleF(0.5f, 0.5f, r.Width - 1.5f, r.Height - 1.5f), 14f))
-            using (var pen2 = new Pen(Color.FromArgb(70, 149, 44, 255)))
+            using (var pen2 = new Pen(Color.FromArgb(70, Theme.Purple)))
             {
                 g.DrawPath(pen2, bp);
             }

@@ -234,8 +234,7 @@ namespace ComJalvolin
                     Color bg = _down ? Color.FromArgb(38, 33, 62) : (_hot ? Color.FromArgb(30, 26, 50) : Color.FromArgb(22, 19, 40));
                     using (SolidBrush sb = new SolidBrush(bg))
                         g.FillPath(sb, p);
-                    // Hover border is Purple's RGB at alpha 90.
-                    using (Pen bp = new Pen(_hot ? Color.FromArgb(90, 0x95, 0x2c, 0xff) : Theme.Line))
+                    using (Pen bp = new Pen(_hot ? Color.FromArgb(90, Theme.Purple) : Theme.Line))
                         g.DrawPath(bp, p);
                 }
             }
