@@ -78,7 +78,7 @@ namespace ComJalvolin
             _close.Text = "✕";
             _close.Font = Theme.F(11f, FontStyle.Regular);
             _close.Size = new Size(34, 28);
-            _close.Location = new Point(ClientSize.Width - 34 - 18, 16);
+            _close.Location = new Point(ClientSize.Width - _close.Width - 18, 16);
             _close.Click += (a, b) => OnCancelClicked();
             Controls.Add(_close);
 
@@ -125,7 +125,7 @@ namespace ComJalvolin
             }
             _cancel.Font = Theme.F(10.5f, FontStyle.Regular);
             _cancel.Size = new Size(140, 40);
-            _cancel.Location = new Point(ClientSize.Width - 140 - 40, 296);
+            _cancel.Location = new Point(ClientSize.Width - _cancel.Width - 40, 296);
             _cancel.Click += (a, b) =>
             {
                 if (!_uninstall)
