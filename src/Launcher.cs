@@ -479,7 +479,7 @@ namespace ComJalvolin
                 else if (!_abort && mf != null)
                 {
                     Prog(0.90);
-                    Say("เป็นเวอร์ชันล่าสุดแล้ว", "v" + (localVer == "0.0.0" ? (mf != null ? mf.version : "?") : localVer));
+                    Say("เป็นเวอร์ชันล่าสุดแล้ว", "v" + (localVer == "0.0.0" ? mf.version : localVer));
                 }
                 // Cancel can arrive during any step above; the app is neither checked nor launched
                 // after it.

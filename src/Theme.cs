@@ -104,7 +104,7 @@ namespace ComJalvolin
         {
             get { return _value; }
             // Clamped to 0..1. Nothing is invalidated here because the timer repaints every tick.
-            set { double v = value < 0 ? 0 : (value > 1 ? 1 : value); _value = v; }
+            set { _value = value < 0 ? 0 : (value > 1 ? 1 : value); }
         }
 
         private void OnTick(object s, EventArgs e)
